@@ -1,0 +1,13 @@
+using UnityEngine.Networking;
+
+namespace SaitamaMod
+{
+    /// <summary>
+    /// Jump count change for one body, sent by a client without the server.
+    /// </summary>
+    public class SaitamaJumpMessage : MessageBase
+    {
+        public NetworkInstanceId bodyId;
+        public int jumps;
+    }
+}
