@@ -414,6 +414,8 @@ namespace SaitamaMod
             // gets a boom, sound and shake.
             if (kind == FxKind.Serious && range > 0f && coneAngle > 0f)
                 DustLines.Spawn(aim.origin, aim.direction, range, coneAngle);
+            if (kind == FxKind.Serious && SaitamaParticles.FindGround(aim.origin, 5f, out Vector3 ground))
+                SaitamaParticles.GroundEffect(ground);
 
             // Only the server spawns the booms. SpawnEffect with transmit true sends them to
             // clients, so spawning on every peer would duplicate them.

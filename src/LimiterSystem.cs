@@ -120,6 +120,7 @@ namespace SaitamaMod
             SaitamaPhysicsPush.Bind(config);
             SaitamaMapZone.Bind(config, bodyPrefab);
             SaitamaNet.Init();
+            SaitamaSave.Init();
             SaitamaProjectiles.Bind(config);
             SaitamaThreat.Bind(config, pluginDir);
             SaitamaTelegraph.Bind(config);

@@ -332,6 +332,17 @@ namespace SaitamaMod
             }
         }
 
+        /// <summary>
+        /// Serious Punch ground effect: the configured prefab's particles, or the small dust ring
+        /// when the setting is empty or the prefab is missing.
+        /// </summary>
+        public static void GroundEffect(Vector3 position)
+        {
+            GameObject prefab = GetQueenGroundEffect();
+            if (prefab) SpawnParticlesOnly(prefab, position, QueenEffectScale.Value);
+            else DustRing(position + Vector3.up * 0.1f, 12, 6f, 1.6f, DustColor(0.8f));
+        }
+
         private static void SpawnParticlesOnly(GameObject prefab, Vector3 position, float scale)
         {
             try

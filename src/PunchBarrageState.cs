@@ -57,7 +57,7 @@ namespace SaitamaMod
                 PunchUtil.Hit(characterBody, GetAimRay(), damageStat * dmg, RollCrit(),
                     SaitamaSkillSystem.PunchRadius.Value, SaitamaSkillSystem.PunchReach.Value,
                     force, 1f);
-                FxSystem.Play(final ? FxKind.BarrageFinal : FxKind.Barrage,
+                FxSystem.Play(final ? FxKind.BarrageFinal : FxKind.BarrageHit,
                     GetAimRay(), SaitamaSkillSystem.PunchReach.Value, isAuthority, 0f, 0f, characterBody);
                 // Contact is latched on the first hit that finds an enemy near the lane and never
                 // cleared, so hovering lasts for the rest of the state.

@@ -84,7 +84,7 @@ namespace SaitamaMod
         /// <summary>
         /// Buff stacks are how the count reaches clients; Update reads the Limiter buff, not data.
         /// </summary>
-        private void ApplyBuffs()
+        internal void ApplyBuffs()
         {
             body.SetBuffCount(LimiterSystem.LimiterBuff.buffIndex, data.limiter);
             body.SetBuffCount(LimiterSystem.JoggingBuff.buffIndex, data.joggingPoints);

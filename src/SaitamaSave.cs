@@ -227,7 +227,7 @@ namespace SaitamaMod
             // Without a body, the values sit on the master and no buff refresh happens here.
             var body = master.GetBody();
             var controller = body ? body.GetComponent<SaitamaLimiterController>() : null;
-            if (controller) controller.RefreshBuffs();
+            if (controller) controller.ApplyBuffs();
         }
     }
 }

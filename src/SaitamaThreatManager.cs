@@ -278,7 +278,7 @@ namespace SaitamaMod
             {
                 if (!SceneInfo.instance || !SceneInfo.instance.sceneDef) { Fail("нет данных о сцене"); return; }
                 // Spawns are skipped on intermission scenes without counting as a failure.
-                if (SceneInfo.instance.sceneDef.sceneType != SceneType.Intermission) return;
+                if (SceneInfo.instance.sceneDef.sceneType == SceneType.Intermission) return;
 
                 if (!DirectorCore.instance) { Fail("нет DirectorCore"); return; }
                 if (!ClassicStageInfo.instance) { Fail("нет ClassicStageInfo"); return; }
