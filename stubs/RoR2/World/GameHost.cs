@@ -152,7 +152,7 @@ namespace RoR2
                 run.stageClearCount++;
                 run.RecalculateDifficulty();
             }
-            SceneHost.LoadScene(sceneName);
+            HostLoop.LoadScene(sceneName);
 
             SceneDef sceneDef = ScriptableObject.CreateInstance<SceneDef>();
             sceneDef.name = sceneDef.cachedName = sceneName;

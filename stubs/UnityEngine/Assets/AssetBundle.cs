@@ -146,7 +146,7 @@ namespace UnityEngine
                     animator.cullingMode = AnimatorCullingMode.CullUpdateTransforms;
                     animator.SetHuman(human.ToArray());
                 }
-                foreach (Object asset in bundle.assets) EngineHost.RegisterAsset(asset);
+                foreach (Object asset in bundle.assets) HostLoop.RegisterAsset(asset);
                 return bundle;
             }
             catch (FormatException) { return Fail(holder); }

@@ -9,9 +9,9 @@ namespace UnityEngine
         /// <summary>Every live game object and component (inactive and prefab ones too) and every asset declared loaded.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
         {
-            EngineHost.loadedAssets.RemoveAll(a => !a);
+            HostLoop.loadedAssets.RemoveAll(a => !a);
             var objects = GameObject.SceneObjects().SelectMany(g => g.components.Cast<Object>().Prepend(g));
-            return objects.Concat(EngineHost.loadedAssets).OfType<T>().Where(o => o).Distinct().ToArray();
+            return objects.Concat(HostLoop.loadedAssets).OfType<T>().Where(o => o).Distinct().ToArray();
         }
     }
 }

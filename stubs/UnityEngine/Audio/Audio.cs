@@ -1,6 +1,6 @@
 // Stand-in for Unity's engine: AudioClip, AudioSource and AudioType. No sound is output: a source
 // keeps its clip and settings, plays for the clip's length in real time (as Unity's audio, which
-// game time does not slow), and every Play is noted in EngineHost.SoundsPlayed. Not Unity's code.
+// game time does not slow), and every Play is noted in HostLoop.SoundsPlayed. Not Unity's code.
 namespace UnityEngine
 {
     public enum AudioType { MPEG = 13, OGGVORBIS = 14, WAV = 20 }
@@ -45,7 +45,7 @@ namespace UnityEngine
             if (!audioClip || !isActiveAndEnabled) return;
             started = true;
             startedAt = Time.unscaledTime;
-            EngineHost.SoundsPlayed.Add(new EngineHost.SoundPlay { clip = audioClip, volume = vol, source = this, time = startedAt });
+            HostLoop.SoundsPlayed.Add(new HostLoop.SoundPlay { clip = audioClip, volume = vol, source = this, time = startedAt });
         }
     }
 }

@@ -56,7 +56,8 @@ namespace UnityEngine
 
     /// <summary>
     /// The host's part of the engine (no Unity API has it): the frame loop that calls the scripts,
-    /// the keyboard, and a clean slate for the next session.
+    /// the keyboard, a clean slate for the next session, scene changes, and what the GUI drew, which
+    /// clips played and which assets are loaded.
     /// </summary>
     public static partial class HostLoop
     {
@@ -66,6 +67,58 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> pendingDown = new HashSet<KeyCode>(), pendingUp = new HashSet<KeyCode>(), taps = new HashSet<KeyCode>();
         private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         private static float fixedAccumulator;
+
+        public struct GuiDraw
+        {
+            public Rect rect;
+            /// <summary>The texture of a DrawTexture, null for a Label.</summary>
+            public Texture texture;
+            /// <summary>The text of a Label, null for a DrawTexture.</summary>
+            public string text;
+            public GUIStyle style;
+            public ScaleMode scaleMode;
+            public Color color;
+            public Matrix4x4 matrix;
+            public int depth;
+        }
+
+        public struct SoundPlay
+        {
+            public AudioClip clip;
+            public float volume;
+            public AudioSource source;
+            /// <summary>Time.unscaledTime when it started.</summary>
+            public float time;
+        }
+
+        /// <summary>Everything GUI.DrawTexture and GUI.Label drew since the current repaint pass began.</summary>
+        public static readonly List<GuiDraw> GuiDrawn = new List<GuiDraw>();
+
+        /// <summary>Every AudioSource.Play with a clip, oldest first; a host clears it when it likes.</summary>
+        public static readonly List<SoundPlay> SoundsPlayed = new List<SoundPlay>();
+
+        internal static readonly List<Object> loadedAssets = new List<Object>();
+
+        /// <summary>Declares an asset loaded in memory (a spawn card, a material...), as the game's loading would.</summary>
+        public static void RegisterAsset(Object asset)
+        {
+            if (asset && !loadedAssets.Contains(asset)) loadedAssets.Add(asset);
+        }
+    
+
+        private static readonly List<string> sceneOrder = new List<string>();
+
+        /// <summary>
+        /// Leaves the current scene (every root not kept by DontDestroyOnLoad is destroyed) and makes
+        /// the named one active. A name gets the next build index the first time it is loaded.
+        /// </summary>
+        public static SceneManagement.Scene LoadScene(string name)
+        {
+            GameObject.UnloadScene();
+            if (!sceneOrder.Contains(name)) sceneOrder.Add(name);
+            SceneManagement.SceneManager.active = new SceneManagement.Scene(name, sceneOrder.IndexOf(name));
+            return SceneManagement.SceneManager.active;
+        }
 
         /// <summary>Presses a key for one frame: down, held, then up on the next.</summary>
         public static void Press(KeyCode key) { pendingDown.Add(key); taps.Add(key); }
@@ -132,6 +185,7 @@ namespace UnityEngine
             destroyQueue.Clear();
             pendingDown.Clear(); pendingUp.Clear(); taps.Clear();
             Input.held.Clear(); Input.down.Clear(); Input.up.Clear();
+            GuiDrawn.Clear(); SoundsPlayed.Clear(); loadedAssets.Clear();
             Time.scaledTime = Time.unscaledNow = Time.fixedNow = Time.delta = Time.unscaledDelta = 0f;
             Time.timeScale = 1f;
             Time.frameCount = 0;

@@ -1,6 +1,6 @@
 // Stand-in for Unity's engine: the immediate-mode GUI (GUI, GUIStyle, GUISkin, GUIUtility).
 // Every DrawTexture and Label of the current repaint pass is kept, with the colour, matrix and
-// depth in force, in EngineHost.GuiDrawn; nothing is painted. Not Unity's code.
+// depth in force, in HostLoop.GuiDrawn; nothing is painted. Not Unity's code.
 namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft = 0, UpperCenter = 1 }
@@ -57,24 +57,24 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
         {
             if (!image) return;
-            Record(new EngineHost.GuiDraw { rect = position, texture = image, scaleMode = scaleMode });
+            Record(new HostLoop.GuiDraw { rect = position, texture = image, scaleMode = scaleMode });
         }
 
         public static void Label(Rect position, string text, GUIStyle style)
-            => Record(new EngineHost.GuiDraw { rect = position, text = text ?? "", style = style });
+            => Record(new HostLoop.GuiDraw { rect = position, text = text ?? "", style = style });
 
-        private static void Record(EngineHost.GuiDraw draw)
+        private static void Record(HostLoop.GuiDraw draw)
         {
             draw.color = color;
             draw.matrix = matrix;
             draw.depth = depth;
-            EngineHost.GuiDrawn.Add(draw);
+            HostLoop.GuiDrawn.Add(draw);
         }
 
         /// <summary>A new repaint pass: forget the last frame's drawing and start from Unity's defaults.</summary>
         static partial void OnStartRepaint()
         {
-            EngineHost.GuiDrawn.Clear();
+            HostLoop.GuiDrawn.Clear();
             color = Color.white;
             matrix = Matrix4x4.identity;
             depth = 0;

@@ -1,7 +1,5 @@
-// Stand-in for Unity's scene management (UnityEngine.SceneManagement): the active scene. SceneHost
-// (the marked host part) changes scenes. Not Unity's code.
-using System.Collections.Generic;
-
+// Stand-in for Unity's scene management (UnityEngine.SceneManagement): the active scene. HostLoop.LoadScene
+// (the engine's marked host part) changes scenes. Not Unity's code.
 namespace UnityEngine.SceneManagement
 {
     public struct Scene
@@ -21,25 +19,5 @@ namespace UnityEngine.SceneManagement
         internal static Scene active = new Scene("", -1);
 
         public static Scene GetActiveScene() => active;
-    }
-
-    /// <summary>
-    /// The host part (Unity's own loader does this; its API has no such member): load a scene by name.
-    /// </summary>
-    public static class SceneHost
-    {
-        private static readonly List<string> buildOrder = new List<string>();
-
-        /// <summary>
-        /// Leaves the current scene (every root not kept by DontDestroyOnLoad is destroyed) and makes
-        /// the named one active. A name gets the next build index the first time it is loaded.
-        /// </summary>
-        public static Scene LoadScene(string name)
-        {
-            GameObject.UnloadScene();
-            if (!buildOrder.Contains(name)) buildOrder.Add(name);
-            SceneManager.active = new Scene(name, buildOrder.IndexOf(name));
-            return SceneManager.active;
-        }
     }
 }
