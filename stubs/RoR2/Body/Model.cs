@@ -11,6 +11,16 @@ namespace RoR2
         public Transform modelTransform;
         /// <summary>The body's child that holds the model.</summary>
         public Transform modelBaseTransform;
+
+        /// <summary>Each frame the model is put back on its base's position and rotation, as the game does.</summary>
+        private void LateUpdate()
+        {
+            if (modelTransform && modelBaseTransform)
+            {
+                modelTransform.position = modelBaseTransform.position;
+                modelTransform.rotation = modelBaseTransform.rotation;
+            }
+        }
     }
 
     /// <summary>The model's link to its body (the game renders the model from it).</summary>

@@ -1,7 +1,7 @@
 // Stand-in for the game's (RoR2) own start-up and flow, as a host drives it. GameHost is the game
 // stand-in's ONE marked host class (the game's API has no such members): boot the game's content,
 // finish loading, start a run with a survivor for the local player, begin a stage or an intermission,
-// spawn a monster, respawn a player, end the run, switch the language. Not the game's code.
+// spawn a monster, respawn a player, end the run, switch the language, read the sound events posted. Not the game's code.
 //
 // Order for a session: HostLoop.Reset(); GameHost.Boot(); load the plug-ins; GameHost.FinishLoading();
 // GameHost.StartRun("SaitamaBody"); then HostLoop.Step/Run.
@@ -42,6 +42,13 @@ namespace RoR2
         private static readonly List<SurvivorDef> gameSurvivors = new List<SurvivorDef>();
         private static readonly List<GameObject> effectPrefabs = new List<GameObject>();
         private static readonly Dictionary<string, CharacterSpawnCard> cardsByBody = new Dictionary<string, CharacterSpawnCard>();
+        /// <summary>The spawn card assets, one per monster for the life of the process as the game's assets
+        /// are (a plug-in may keep them); each boot points them at that boot's master prefab.</summary>
+        private static readonly Dictionary<string, CharacterSpawnCard> cardAssets = new Dictionary<string, CharacterSpawnCard>();
+        /// <summary>The effect prefabs, likewise one per address for the life of the process (a plug-in may keep
+        /// them), held outside every scene so that no reset destroys them.</summary>
+        private static readonly Dictionary<string, GameObject> effectAssets = new Dictionary<string, GameObject>();
+        private static GameObject assetHolder;
 
         /// <summary>
         /// Publishes the game's content before the plug-ins load: Commando's body and display, the
@@ -72,7 +79,8 @@ namespace RoR2
 
             foreach (string address in EffectAddresses)
             {
-                GameObject effect = MakeEffect(System.IO.Path.GetFileNameWithoutExtension(address));
+                if (!effectAssets.TryGetValue(address, out GameObject effect) || !effect)
+                    effect = effectAssets[address] = MakeEffect(System.IO.Path.GetFileNameWithoutExtension(address));
                 effectPrefabs.Add(effect);
                 Addressables.Register(address, effect);
             }
@@ -256,6 +264,9 @@ namespace RoR2
         /// <summary>Switches the game's language ("en", "ru"...).</summary>
         public static void SetLanguage(string name) => Language.currentLanguage = Language.Get(name);
 
+        /// <summary>The sound events posted to the game's sound engine (Util.PlaySound) so far, oldest first.</summary>
+        public static IReadOnlyList<(string soundEvent, GameObject source)> SoundEventsPosted => Util.postedSounds;
+
         private static void ResetGameState()
         {
             Language.ResetAll();
@@ -293,8 +304,11 @@ namespace RoR2
             CharacterMaster characterMaster = master.AddComponent<CharacterMaster>();
             characterMaster.bodyPrefab = body;
             characterMaster.teamIndex = TeamIndex.Monster;
-            CharacterSpawnCard card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
-            card.name = "csc" + baseName;
+            if (!cardAssets.TryGetValue(bodyName, out CharacterSpawnCard card) || !card)
+            {
+                card = cardAssets[bodyName] = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+                card.name = "csc" + baseName;
+            }
             card.prefab = master;
             cardsByBody[bodyName] = card;
             BodyCatalog.Init(gameBodies.Concat(ContentAddition.bodies));
@@ -303,8 +317,13 @@ namespace RoR2
 
         private static GameObject MakeEffect(string name)
         {
+            if (!assetHolder)
+            {
+                assetHolder = GameObject.NewAssetRoot("GameAssets");
+                assetHolder.SetActive(false);
+            }
             var effect = new GameObject(name);
-            effect.transform.SetParent(holder.transform, false);
+            effect.transform.SetParent(assetHolder.transform, false);
             effect.AddComponent<EffectComponent>().applyScale = true;
             effect.AddComponent<ParticleSystem>();
             return effect;

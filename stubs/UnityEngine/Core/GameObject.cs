@@ -52,6 +52,9 @@ namespace UnityEngine
 
         internal static IEnumerable<GameObject> SceneObjects() => all.Where(g => g).ToArray();
 
+        /// <summary>A root outside every scene, as an asset is: no scene change or reset destroys it.</summary>
+        internal static GameObject NewAssetRoot(string name) => new GameObject(name, false);
+
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 

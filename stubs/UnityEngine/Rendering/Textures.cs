@@ -120,6 +120,9 @@ namespace UnityEngine
             pixels[y * w + x] = color;
         }
 
+        /// <summary>The pixel's colour; coordinates outside the texture are clamped to its edge.</summary>
+        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)];
+
         public void SetPixels32(Color32[] colors)
         {
             if (colors == null || colors.Length < w * h) throw new ArgumentException("Array size must be at least width*height");
