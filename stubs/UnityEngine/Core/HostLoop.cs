@@ -19,7 +19,6 @@ namespace UnityEngine
         public static float deltaTime => inFixedStep ? fixedDeltaTime : delta;
         public static float unscaledTime => unscaledNow;
         public static float unscaledDeltaTime => unscaledDelta;
-        public static float realtimeSinceStartup => unscaledNow;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
         public static float timeScale
@@ -36,8 +35,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool anyKeyDown => down.Count > 0;
     }
 
     public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8 }
