@@ -52,11 +52,11 @@ namespace SaitamaMod.Tests
             File.WriteAllText(path, text.Substring(0, start) + part + text.Substring(end));
         }
 
-        /// <summary>Presses a button for one frame, then lets it go.</summary>
+        /// <summary>Presses a button for one fixed step (held skills fire in fixed steps), then lets it go.</summary>
         public static void Tap(ref InputBankTest.ButtonState button)
         {
             button.PushState(true);
-            HostLoop.Step();
+            HostLoop.Step(Time.fixedDeltaTime);
             button.PushState(false);
             HostLoop.Step();
         }
