@@ -11,11 +11,8 @@ namespace BepInEx.Logging
 
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
-        public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
-        public void LogMessage(object data) => Log("Message", data);
 
         private void Log(string level, object data)
         {

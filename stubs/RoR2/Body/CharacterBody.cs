@@ -13,7 +13,7 @@ namespace RoR2
     public partial class CharacterBody : MonoBehaviour
     {
         [Flags]
-        public enum BodyFlags { None = 0, IgnoreFallDamage = 1 }
+        public enum BodyFlags { IgnoreFallDamage = 1 }
 
         private static readonly List<CharacterBody> instances = new List<CharacterBody>();
         public static readonly ReadOnlyCollection<CharacterBody> readOnlyInstancesList = instances.AsReadOnly();

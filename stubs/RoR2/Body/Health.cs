@@ -66,7 +66,6 @@ namespace RoR2
         /// <summary>Health with shield and barrier, which the stand-in does not have.</summary>
         public float combinedHealth => health;
         public float fullCombinedHealth => fullHealth;
-        public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
         public bool alive => !died && health > 0f;
 
         /// <summary>Runs through the HookGen hooks (On.RoR2.HealthComponent.TakeDamage), then the game's own below.</summary>

@@ -6,17 +6,14 @@ namespace RoR2
 {
     public partial class InputBankTest : MonoBehaviour
     {
-        /// <summary>One button: pushed each frame, pressed on the frame it goes down.</summary>
+        /// <summary>One button, pushed each frame.</summary>
         [System.Serializable]
         public partial struct ButtonState
         {
             public bool down;
-            public bool wasDown;
-            public bool justPressed => down && !wasDown;
 
             public void PushState(bool newState)
             {
-                wasDown = down;
                 down = newState;
             }
         }

@@ -40,8 +40,6 @@ namespace RoR2
 
         public void SetStringByToken(string token, string text) => stringsByToken[token] = text;
 
-        internal bool HasToken(string token) => stringsByToken.ContainsKey(token);
-
         /// <summary>Forgets every language (a fresh boot) and makes English current.</summary>
         internal static void ResetAll()
         {

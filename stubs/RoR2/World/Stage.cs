@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum SceneType { Invalid = -1, Menu = 0, Stage = 1, Cutscene = 2, Intermission = 3 }
+    public enum SceneType { Stage = 1, Intermission = 3 }
 
     public partial class SceneDef : ScriptableObject
     {

@@ -119,7 +119,6 @@ namespace UnityEngine
             if (controller && controller.parameters.Contains(name)) bools[name] = value;
             else Debug.LogWarning("Parameter '" + name + "' does not exist.");
         }
-        public bool GetBool(string name) => bools.TryGetValue(name, out bool v) && v;
 
         /// <summary>The transform of a humanoid bone: the bone of the avatar's name under this animator.</summary>
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)

@@ -1,6 +1,6 @@
 // Stand-in for Unity's engine: AudioClip, AudioSource and AudioType. No sound is output: a source
-// keeps its clip and settings, plays for the clip's length in real time (as Unity's audio, which
-// game time does not slow), and every Play is noted in HostLoop.SoundsPlayed. Not Unity's code.
+// keeps its clip and settings, and every Play is noted in HostLoop.SoundsPlayed with the real time
+// it started (as Unity's audio, which game time does not slow). Not Unity's code.
 namespace UnityEngine
 {
     public enum AudioType { MPEG = 13, OGGVORBIS = 14, WAV = 20 }
@@ -29,21 +29,15 @@ namespace UnityEngine
         [SerializeField] private float vol = 1f, blend;
         [SerializeField] private bool looped;
         private float startedAt;
-        private bool started;
 
         public AudioClip clip { get => audioClip; set => audioClip = value; }
         public float volume { get => vol; set => vol = Mathf.Clamp01(value); }
         public float spatialBlend { get => blend; set => blend = Mathf.Clamp01(value); }
         public bool loop { get => looped; set => looped = value; }
 
-        /// <summary>Playing from Play until the clip's end (never ending when looped), while enabled.</summary>
-        public bool isPlaying
-            => started && audioClip && isActiveAndEnabled && (looped || Time.unscaledTime - startedAt < audioClip.length);
-
         public void Play()
         {
             if (!audioClip || !isActiveAndEnabled) return;
-            started = true;
             startedAt = Time.unscaledTime;
             HostLoop.SoundsPlayed.Add(new HostLoop.SoundPlay { clip = audioClip, volume = vol, source = this, time = startedAt });
         }

@@ -4,7 +4,7 @@
 namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft = 0, UpperCenter = 1 }
-    public enum FontStyle { Normal = 0, Bold = 1 }
+    public enum FontStyle { Bold = 1 }
     public enum ScaleMode { StretchToFill = 0, ScaleToFit = 2 }
 
     public partial class GUIStyleState

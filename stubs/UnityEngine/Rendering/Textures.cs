@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
-    public enum FilterMode { Point = 0, Bilinear = 1 }
+    public enum FilterMode { Bilinear = 1 }
 
     public partial class Shader : Object
     {
