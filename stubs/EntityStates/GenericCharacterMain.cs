@@ -33,22 +33,7 @@ namespace EntityStates
         {
             base.OnEnter();
             // A button already held when the state begins is not a new press.
-            InputBankTest bank = inputBank;
-            if (bank)
-            {
-                jump.Reset(bank.jump.down);
-                skills[0].Reset(bank.skill1.down);
-                skills[1].Reset(bank.skill2.down);
-                skills[2].Reset(bank.skill3.down);
-                skills[3].Reset(bank.skill4.down);
-            }
-            ExtraInputBankTest extraBank = gameObject.GetComponent<ExtraInputBankTest>();
-            if (extraBank)
-            {
-                extras[0].Reset(extraBank.extraSkill1.down);
-                extras[1].Reset(extraBank.extraSkill2.down);
-                extras[2].Reset(extraBank.extraSkill3.down);
-            }
+            ForEachButton((press, down) => press.Reset(down));
         }
 
         public override void Update()
@@ -100,23 +85,25 @@ namespace EntityStates
             }
         }
 
-        private void SampleButtons()
+        private void SampleButtons() => ForEachButton((press, down) => press.Sample(down));
+
+        private void ForEachButton(System.Action<Press, bool> apply)
         {
             InputBankTest bank = inputBank;
             if (bank)
             {
-                jump.Sample(bank.jump.down);
-                skills[0].Sample(bank.skill1.down);
-                skills[1].Sample(bank.skill2.down);
-                skills[2].Sample(bank.skill3.down);
-                skills[3].Sample(bank.skill4.down);
+                apply(jump, bank.jump.down);
+                apply(skills[0], bank.skill1.down);
+                apply(skills[1], bank.skill2.down);
+                apply(skills[2], bank.skill3.down);
+                apply(skills[3], bank.skill4.down);
             }
             ExtraInputBankTest extraBank = gameObject.GetComponent<ExtraInputBankTest>();
             if (extraBank)
             {
-                extras[0].Sample(extraBank.extraSkill1.down);
-                extras[1].Sample(extraBank.extraSkill2.down);
-                extras[2].Sample(extraBank.extraSkill3.down);
+                apply(extras[0], extraBank.extraSkill1.down);
+                apply(extras[1], extraBank.extraSkill2.down);
+                apply(extras[2], extraBank.extraSkill3.down);
             }
         }
 
