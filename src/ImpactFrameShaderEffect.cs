@@ -22,7 +22,7 @@ namespace SaitamaMod
 
         static float Total
         {
-            get { return FrameA + FrameB; }
+            get { return FxSystem.ImpactTotal; }
         }
 
         static Material GetMaterial()
@@ -135,8 +135,7 @@ namespace SaitamaMod
             else
             {
                 m.SetFloat("_Phase", 2);
-                // Fade phase: since Total equals FrameA+FrameB, an elapsed time this large already
-                // took the early exit above, so this branch runs only if Total grows.
+                // Fade phase: from the end of the black frame to Total.
                 m.SetFloat("_Fade", 1f - (elapsed - FrameA - FrameB) / (Total - FrameA - FrameB));
             }
             Graphics.Blit(source, destination, m);

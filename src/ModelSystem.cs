@@ -647,9 +647,9 @@ namespace SaitamaMod
 
         private void Update()
         {
-            // The whole component, jump voice and sync included, stops while run dust is switched
-            // off.
-            if (!body || SaitamaParticles.RunDustEnabled == null || !SaitamaParticles.RunDustEnabled.Value) return;
+            if (!body) return;
+            // Run dust switches off the dust alone; jump voice, sync and steps go on.
+            bool dust = SaitamaParticles.RunDustEnabled != null && SaitamaParticles.RunDustEnabled.Value;
             float dt = Time.deltaTime;
             if (dt <= 0f) return;
             Vector3 pos = transform.position;
@@ -715,13 +715,13 @@ namespace SaitamaMod
                 float fall = -lastVertical;
                 // Only falls faster than 14 m/s make a ring: fall 30 gives 15 particles, speed 9
                 // and size 2.4.
-                if (fall > 14f)
+                if (fall > 14f && dust)
                 {
                     int count = Mathf.Clamp(Mathf.RoundToInt(fall * 0.5f), 6, 24);
                     SaitamaParticles.DustRing(feet, count, Mathf.Clamp(fall * 0.3f, 3f, 14f), Mathf.Clamp(fall * 0.08f, 0.9f, 2.5f), SaitamaParticles.DustColor(0.65f));
                 }
             }
-            else if (!grounded && wasGrounded && vertical > 3f)
+            else if (!grounded && wasGrounded && vertical > 3f && dust)
             {
                 SaitamaParticles.Dust(feet, Vector3.zero, 2, 0.6f, SaitamaParticles.DustColor(0.4f));
             }

@@ -9,5 +9,17 @@ namespace SaitamaMod
     {
         public NetworkInstanceId bodyId;
         public int jumps;
+
+        public override void Serialize(NetworkWriter writer)
+        {
+            writer.Write(bodyId);
+            writer.Write(jumps);
+        }
+
+        public override void Deserialize(NetworkReader reader)
+        {
+            bodyId = reader.ReadNetworkId();
+            jumps = reader.ReadInt32();
+        }
     }
 }

@@ -18,6 +18,7 @@ namespace SaitamaMod
         private float phaseTime;
         private float airTime;
         private float speed;
+        private float dashSpeed;
         private float dashSeconds;
         private Vector3 direction;
         private Vector3 lastPos;
@@ -64,7 +65,7 @@ namespace SaitamaMod
             // averages about 0.65. Dividing by 0.8 makes the dash cover roughly `need`. For
             // example, need 40 and dashSeconds 0.5 give speed 100. The duration bound keeps this
             // at or below maxSpeed.
-            speed = need / dashSeconds / 0.8f;
+            speed = dashSpeed = need / dashSeconds / 0.8f;
             phase = Phase.Crouch;
             kicksLeft = Mathf.Max(0, LeapSystem.WallKicks.Value);
             direction = base.GetAimRay().direction;
@@ -216,7 +217,7 @@ namespace SaitamaMod
             Vector3 from = characterBody.corePosition;
             float best = float.MaxValue;
             bool any = false;
-            for (int i = 0; i < 26; i++)
+            for (int i = 0; i < 27; i++)
             {
                 // Covers the 3×3×3 grid of directions around the body minus the centre, which is
                 // the 26 neighbours. The closest sphere hit wins.
@@ -264,9 +265,9 @@ namespace SaitamaMod
             GiveJogging(LeapSystem.JoggingPerRebound.Value);
             phase = Phase.Dash;
             phaseTime = 0f;
-            // Speed compounds with each rebound. With WallKickSpeed 1.2, two rebounds give 1.44
-            // times the launch speed. The 0.1 floor stops it from collapsing to zero.
-            speed *= Mathf.Max(0.1f, LeapSystem.WallKickSpeed.Value);
+            // Every rebound flies at the first dash's speed times WallKickSpeed. The 0.1 floor
+            // stops it from collapsing to zero.
+            speed = dashSpeed * Mathf.Max(0.1f, LeapSystem.WallKickSpeed.Value);
             lastPos = transform.position;
             endReason = "";
             if (characterMotor)

@@ -86,6 +86,11 @@ namespace SaitamaMod
         /// </summary>
         internal void ApplyBuffs()
         {
+            // Nothing to show before FixedUpdate has bound data; that setup applies it then.
+            if (data == null)
+            {
+                return;
+            }
             body.SetBuffCount(LimiterSystem.LimiterBuff.buffIndex, data.limiter);
             body.SetBuffCount(LimiterSystem.JoggingBuff.buffIndex, data.joggingPoints);
             // A threshold of 0 or less switches the broken state off entirely.
@@ -151,6 +156,8 @@ namespace SaitamaMod
                 {
                     return;
                 }
+                // A saved record still pending for this master is applied first.
+                SaitamaSave.TryApply(body.master);
                 data = body.master.GetComponent<SaitamaLimiterData>();
                 if (!data)
                 {

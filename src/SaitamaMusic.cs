@@ -51,6 +51,7 @@ namespace SaitamaMod
                     if (!warned)
                     {
                         warned = true;
+                        LimiterSystem.Log.LogWarning("Музыка: файл " + System.IO.Path.Combine(dir, file) + ".mp3/.wav не найден");
                     }
 
                     return;

@@ -188,7 +188,7 @@ namespace SaitamaMod
                 // A copy, so removing applied records leaves the loaded data untouched.
                 pending = new List<SaitamaPlayerSave>(data.Players);
                 // Only masters that exist now are covered. Records for others stay pending until
-                // TryApply is called for them or the run ends.
+                // their body's Limiter controller sets up (it calls TryApply) or the run ends.
                 foreach (var master in PlayerMasters()) TryApply(master);
             }
             catch (Exception e)

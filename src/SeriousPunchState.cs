@@ -48,11 +48,12 @@ namespace SaitamaMod
             {
                 int stacks = characterBody ? characterBody.GetBuffCount(LimiterSystem.LimiterBuff) : 0;
                 Ray aim = GetAimRay();
+                // Drawn as the cone that hits: from its apex behind the aim origin, range + ApexBack long.
                 telegraph.UpdateShape(
-                    aim.origin,
+                    aim.origin - aim.direction * PunchUtil.ApexBack,
                     aim.direction,
                     SaitamaSkillSystem.SeriousConeAngle(stacks),
-                    Mathf.Min(SaitamaSkillSystem.SeriousRangeAt(stacks), SaitamaTelegraph.MaxDrawRange.Value),
+                    Mathf.Min(SaitamaSkillSystem.SeriousRangeAt(stacks) + PunchUtil.ApexBack, SaitamaTelegraph.MaxDrawRange.Value),
                     Mathf.Clamp01(fixedAge / windUp));
             }
 

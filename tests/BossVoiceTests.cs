@@ -47,9 +47,8 @@ namespace SaitamaMod.Tests
         public void Saitama_says_Ok_when_his_punch_kills_a_boss_in_one_hit()
         {
             CharacterBody saitama = Session.StartRun();
-            saitama.GetComponent<SaitamaLimiterController>().AddLimiter(400);
-            CharacterBody boss = Voice.Spawn("ImpBody", saitama.footPosition + Vector3.forward * 3f);
-            boss.isBoss = true;
+            saitama.GetComponent<SaitamaLimiterController>().AddLimiter(1000);
+            CharacterBody boss = Voice.Spawn("VagrantBody", saitama.footPosition + Vector3.forward * 3f);
 
             saitama.inputBank.aimDirection = Vector3.forward;
             Session.Tap(ref saitama.inputBank.skill1);

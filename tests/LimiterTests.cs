@@ -368,6 +368,29 @@ namespace SaitamaMod.Tests
             ProperSaveHost.Load(path);
             Assert.Equal((7, 3), (Kit.Data(first), Kit.Data(second)));
         }
+
+        [Fact]
+        public void A_load_as_the_bodies_spawn_reaches_every_player_and_one_who_joins_later_gets_his_record_with_his_body()
+        {
+            CharacterBody body = Session.StartRun();
+            Kit.Controller(body).AddLimiter(7);
+            Kit.AddPlayer(new NetworkUserId { strValue = "Bob" }).gameObject.AddComponent<SaitamaLimiterData>().limiter = 3;
+            Kit.AddPlayer(new NetworkUserId { strValue = "Cid" }).gameObject.AddComponent<SaitamaLimiterData>().limiter = 5;
+            string path = Kit.SavePath();
+            ProperSaveHost.Save(path);
+
+            CharacterMaster first = GameHost.StartRun("SaitamaBody");
+            CharacterMaster bob = Kit.AddPlayer(new NetworkUserId { strValue = "Bob" });
+            ProperSaveHost.Load(path);
+            HostLoop.Run(0.2f);
+            Assert.Equal((7, 3), (Kit.Limiter(first.GetBody()), Kit.Data(bob)));
+
+            CharacterMaster cid = Kit.AddPlayer(new NetworkUserId { strValue = "Cid" });
+            cid.bodyPrefab = first.bodyPrefab;
+            CharacterBody cidBody = GameHost.Respawn(cid);
+            HostLoop.Run(0.2f);
+            Assert.Equal(5, Kit.Limiter(cidBody));
+        }
     }
 
     file static class Kit

@@ -318,11 +318,13 @@ namespace SaitamaMod.Tests
             Play.Press<SaitamaPunchState>(saitama, ref input.skill1);
             FallTo4m();
             Kick(right, 25, vx => vx > 10f);
+            float kickSpeed = motor.velocity.magnitude;
             Kick(left, 25, vx => vx > 0f); // within the second
             HostLoop.Run(1f);
             Kick(left, 30, vx => vx < -10f);
             HostLoop.Run(1f);
             Kick(right, 35, vx => vx > 10f);
+            Assert.Equal(kickSpeed, motor.velocity.magnitude, 2); // every rebound at the same share of the first dash
             FallTo4m();
             Assert.True(Play.Runs<SaitamaLeapState>(saitama));
             Kick(left, 35, vx => vx > -1f); // none left

@@ -118,6 +118,21 @@ namespace SaitamaMod.Tests
         }
 
         [Fact]
+        public void With_run_dust_off_a_jump_still_plays_the_voice_and_running_its_steps_but_no_dust_rises()
+        {
+            CharacterBody saitama = Play.StartWith(("Effects", "RunDustEnabled", "false"));
+            Play.Press(ref saitama.inputBank.jump);
+            HostLoop.Run(0.1f);
+            Assert.Single(Played("jumpva"));
+
+            HostLoop.Run(3f);
+            saitama.inputBank.moveVector = Vector3.forward;
+            HostLoop.Run(2f);
+            Assert.True(Played("step").Length >= 3);
+            Assert.Equal(0, Particles("SaitamaDust"));
+        }
+
+        [Fact]
         public void A_leap_leaves_a_trail_of_streaks_and_dark_dust_near_the_ground()
         {
             CharacterBody saitama = Session.StartRun();

@@ -44,6 +44,10 @@ namespace RoR2
             return display;
         }
 
+        /// <summary>The big monsters, published as champions.</summary>
+        private static readonly string[] Champions =
+            { "TitanBody", "BeetleQueenBody", "ClayBossBody", "ImpBossBody", "VagrantBody", "GrandParentBody" };
+
         /// <summary>A monster body (as "LemurianBruiserBody") with its health and damage.</summary>
         internal static GameObject Monster(string bodyName, float maxHealth, float damage)
         {
@@ -57,6 +61,7 @@ namespace RoR2
             body.baseRegen = 0f;
             body.baseMoveSpeed = 6f;
             body.baseCrit = 0f;
+            body.isChampion = System.Array.IndexOf(Champions, bodyName) >= 0;
             return prefab;
         }
 

@@ -4,7 +4,7 @@
 // client. Not Unity's code.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
+using System.IO;
 
 namespace UnityEngine.Networking
 {
@@ -22,16 +22,36 @@ namespace UnityEngine.Networking
         public override string ToString() => Value.ToString();
     }
 
-    /// <summary>A network message; its public fields are what travels.</summary>
+    /// <summary>A network message; what its Serialize writes is all that travels.</summary>
     public abstract class MessageBase
     {
-        /// <summary>The wire: copies the public fields into a fresh instance of the target type.</summary>
-        internal static MessageBase CopyFields(MessageBase from, MessageBase to)
-        {
-            foreach (FieldInfo f in from.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
-                if (f.DeclaringType.IsAssignableFrom(to.GetType())) f.SetValue(to, f.GetValue(from));
-            return to;
-        }
+        public virtual void Serialize(NetworkWriter writer) { }
+        public virtual void Deserialize(NetworkReader reader) { }
+    }
+
+    /// <summary>Writes a message's bytes.</summary>
+    public class NetworkWriter
+    {
+        private readonly MemoryStream stream = new MemoryStream();
+        private readonly BinaryWriter writer;
+
+        public NetworkWriter() { writer = new BinaryWriter(stream); }
+
+        public void Write(int value) => writer.Write(value);
+        public void Write(NetworkInstanceId value) => writer.Write(value.Value);
+
+        internal byte[] ToArray() { writer.Flush(); return stream.ToArray(); }
+    }
+
+    /// <summary>Reads a message's bytes back in the order they were written.</summary>
+    public class NetworkReader
+    {
+        private readonly BinaryReader reader;
+
+        internal NetworkReader(byte[] bytes) { reader = new BinaryReader(new MemoryStream(bytes)); }
+
+        public int ReadInt32() => reader.ReadInt32();
+        public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(reader.ReadUInt32());
     }
 
     public class NetworkMessage
@@ -39,16 +59,22 @@ namespace UnityEngine.Networking
         public short msgType;
         /// <summary>On the server: the sending client's connection. On a client: its connection to the server.</summary>
         public NetworkConnection conn;
-        internal MessageBase payload;
+        internal byte[] bytes;
 
-        /// <summary>The wire: what arrives is a copy of the message as it was when sent.</summary>
+        /// <summary>The wire: what arrives is the bytes the message wrote when sent.</summary>
         internal static NetworkMessage Wrap(short msgType, MessageBase msg, NetworkConnection conn)
         {
-            var copy = (MessageBase)Activator.CreateInstance(msg.GetType(), true);
-            return new NetworkMessage { msgType = msgType, conn = conn, payload = MessageBase.CopyFields(msg, copy) };
+            var writer = new NetworkWriter();
+            msg.Serialize(writer);
+            return new NetworkMessage { msgType = msgType, conn = conn, bytes = writer.ToArray() };
         }
 
-        public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new() => (TMsg)MessageBase.CopyFields(payload, new TMsg());
+        public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new()
+        {
+            var msg = new TMsg();
+            msg.Deserialize(new NetworkReader(bytes));
+            return msg;
+        }
     }
 
     public class NetworkConnection
