@@ -233,8 +233,9 @@ namespace SaitamaMod
             int stacks = body.GetBuffCount(LimiterBuff);
             if (stacks > 0)
             {
-                // Additive multiplier fields expect the bonus above 1, hence the −1.
-                args.damageMultAdd += DamageMultiplierAt(stacks) - 1f;
+                // Additive multiplier fields expect the bonus above 1, hence the −1. Clamped at
+                // 1e30 like health, so the overflow near 11,000 stacks does not make damage infinite.
+                args.damageMultAdd += Mathf.Min(1e30f, DamageMultiplierAt(stacks)) - 1f;
                 // Records the body's base speed for MoveBonusAt's cap, which is also used by
                 // callers outside this hook.
                 if (body.baseMoveSpeed > 0.1f) BaseMoveSpeed = body.baseMoveSpeed;

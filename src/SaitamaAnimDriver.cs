@@ -76,8 +76,8 @@ namespace SaitamaMod
                     0.8f, Mathf.Max(1f, SaitamaParticles.AnimSpeedMax.Value));
             }
             // Frame-rate independent smoothing: at 60 fps each frame closes about 18% of the gap
-            // to the target.
-            animator.speed = Mathf.Lerp(animator.speed, target, 1f - Mathf.Exp(-12f * Time.deltaTime));
+            // to the target. A clip starts at 1 at once, so its first frames are not sped up.
+            animator.speed = clipActive ? 1f : Mathf.Lerp(animator.speed, target, 1f - Mathf.Exp(-12f * Time.deltaTime));
         }
 
         private void UpdateFootsteps(bool grounded, bool clipActive)

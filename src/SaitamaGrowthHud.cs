@@ -164,7 +164,8 @@ namespace SaitamaMod
             Rect graph = new Rect(panel.x + 6f * scale, panel.y + 6f * scale,
                                   panel.width - 12f * scale, 262f * scale);
             Color grid = new Color(1f, 1f, 1f, 0.16f);
-            float step = 16f * scale;
+            // At least a pixel, so a GrowthGraphScale of 0 cannot stall the grid loops.
+            float step = Mathf.Max(1f, 16f * scale);
             for (float x = graph.x; x <= graph.xMax; x += step)
                 Box(new Rect(x, graph.y, Mathf.Max(1f, 0.8f * scale), graph.height), grid);
             for (float y = graph.yMax; y >= graph.y; y -= step)

@@ -66,12 +66,15 @@ namespace SaitamaMod
 
             // При смене сцены сохранённые значения относятся к старой сцене: состояние сбрасывается,
             // чтобы день захватывался уже у новой сцены, а не применялся к старой.
-            int scene = SceneManager.GetActiveScene().buildIndex;
-            // buildIndex is the only thing compared, so the reset runs once on each switch to a
-            // scene with a different index.
+            // The handle is compared, not buildIndex, which scenes loaded from bundles share; so the
+            // reset runs once on each scene load.
+            int scene = SceneManager.GetActiveScene().handle;
             if (scene != lastScene)
             {
                 lastScene = scene;
+                // The skybox material is an asset that the next scene may use too: its exposure is
+                // put back, the rest went with the old scene.
+                if (captured && skyMat && skyMat.HasProperty("_Exposure")) skyMat.SetFloat("_Exposure", origExposure);
                 factor = 0f;
                 captured = false;
                 lights.Clear();

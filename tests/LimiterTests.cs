@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using EntityStates;
 using ProperSave;
 using RoR2;
@@ -322,6 +323,15 @@ namespace SaitamaMod.Tests
             NetworkServer.SpawnWithClientAuthority(body.gameObject, NetworkHost.AddClient());
             HostLoop.Step();
             Assert.Empty(Kit.Labels());
+        }
+
+        [Fact]
+        public void A_graph_scale_of_zero_in_the_config_still_draws_the_HUD_and_never_hangs_the_repaint()
+        {
+            var start = new Thread(() => Kit.StartWith(("Hud", "GrowthGraphScale", "0"))) { IsBackground = true };
+            start.Start();
+            Assert.True(start.Join(TimeSpan.FromSeconds(20)), "the first repaint never ended");
+            Assert.Equal("LIMITER 0", Kit.Labels().First());
         }
     }
 

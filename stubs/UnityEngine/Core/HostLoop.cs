@@ -103,17 +103,16 @@ namespace UnityEngine
         }
     
 
-        private static readonly List<string> sceneOrder = new List<string>();
+        private static int sceneLoads;
 
         /// <summary>
         /// Leaves the current scene (every root not kept by DontDestroyOnLoad is destroyed) and makes
-        /// the named one active. A name gets the next build index the first time it is loaded.
+        /// the named one active, with a new handle.
         /// </summary>
         public static SceneManagement.Scene LoadScene(string name)
         {
             GameObject.UnloadScene();
-            if (!sceneOrder.Contains(name)) sceneOrder.Add(name);
-            SceneManagement.SceneManager.active = new SceneManagement.Scene(name, sceneOrder.IndexOf(name));
+            SceneManagement.SceneManager.active = new SceneManagement.Scene(name, ++sceneLoads);
             return SceneManagement.SceneManager.active;
         }
 

@@ -5,18 +5,19 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; }
-        public int buildIndex { get; }
+        /// <summary>Unique to each loaded scene, a scene loaded again included.</summary>
+        public int handle { get; }
 
-        internal Scene(string name, int buildIndex)
+        internal Scene(string name, int handle)
         {
             this.name = name;
-            this.buildIndex = buildIndex;
+            this.handle = handle;
         }
     }
 
     public static class SceneManager
     {
-        internal static Scene active = new Scene("", -1);
+        internal static Scene active = new Scene("", 0);
 
         public static Scene GetActiveScene() => active;
     }
