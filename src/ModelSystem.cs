@@ -412,7 +412,7 @@ namespace SaitamaMod
                 GameObject found = null;
                 // Walks the type and its base types, taking the first static GameObject field
                 // whose name contains "effect" and whose value is set.
-                for (System.Type c = t; c != (System.Type)null && c != typeof(object); c = c.BaseType)
+                for (System.Type c = t; c != null && c != typeof(object); c = c.BaseType)
                 {
                     foreach (System.Reflection.FieldInfo f in c.GetFields(
                         System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))

@@ -14,12 +14,12 @@ namespace SaitamaMod
 
         public static Animator GetAnimator(CharacterBody body)
         {
-            if (!(bool)body)
+            if (!body)
             {
                 return null;
             }
             ModelLocator loc = body.GetComponent<ModelLocator>();
-            if (!(bool)loc || !(bool)loc.modelTransform)
+            if (!loc || !loc.modelTransform)
             {
                 return null;
             }
@@ -32,7 +32,7 @@ namespace SaitamaMod
         public static void Trigger(CharacterBody body, string trigger)
         {
             Animator animator = GetAnimator(body);
-            if (!(bool)animator || !animator.runtimeAnimatorController)
+            if (!animator || !animator.runtimeAnimatorController)
             {
                 return;
             }
@@ -47,14 +47,14 @@ namespace SaitamaMod
         public static bool PlayClip(CharacterBody body, string clip, float seconds, bool restart = false)
         {
             Animator animator = GetAnimator(body);
-            if (!(bool)animator || !animator.runtimeAnimatorController)
+            if (!animator || !animator.runtimeAnimatorController)
             {
                 return false;
             }
             SaitamaAnimDriver d = animator.GetComponent<SaitamaAnimDriver>();
             // Returns false when there is no animator, no controller or no driver, or when the
             // driver declines the clip.
-            return (bool)d && d.PlayClip(clip, seconds, restart);
+            return d && d.PlayClip(clip, seconds, restart);
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace SaitamaMod
         public static void StopClip(CharacterBody body)
         {
             Animator animator = GetAnimator(body);
-            if (!(bool)animator)
+            if (!animator)
             {
                 return;
             }

@@ -189,7 +189,7 @@ namespace SaitamaMod
                 go.transform.SetParent(head, false);
                 go.transform.localPosition = Vector3.zero;
                 // чуть выше и впереди кости головы, по направлению тела
-                go.transform.position += ((Component)body).gameObject.transform.up * 0.12f + ((Component)body).gameObject.transform.forward * 0.1f;
+                go.transform.position += body.gameObject.transform.up * 0.12f + body.gameObject.transform.forward * 0.1f;
             }
             else
             {
@@ -239,7 +239,7 @@ namespace SaitamaMod
             Camera cam = Camera.main;
             // The flash faces the camera and spins 40 degrees over its life. With no main camera,
             // the rotation is left as it is.
-            if (cam) transform.rotation = Quaternion.LookRotation(((Component)cam).transform.position - transform.position)
+            if (cam) transform.rotation = Quaternion.LookRotation(cam.transform.position - transform.position)
                                         * Quaternion.Euler(0f, 0f, t * 40f);
             if (mesh)
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using EntityStates;
-using KinematicCharacterController;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -272,7 +271,7 @@ namespace SaitamaMod
             endReason = "";
             if (characterMotor)
             {
-                ((BaseCharacterController)characterMotor).Motor.ForceUnground(0.1f);
+                characterMotor.Motor.ForceUnground(0.1f);
                 characterMotor.velocity = direction * speed;
             }
             SaitamaAnim.PlayClip(characterBody, "LeapDash", 10f, true);
@@ -311,7 +310,7 @@ namespace SaitamaMod
             FxSystem.Shake(characterBody.corePosition, 0.4f, 0.25f);
             if (isAuthority && characterMotor)
             {
-                ((BaseCharacterController)characterMotor).Motor.ForceUnground(0.1f);
+                characterMotor.Motor.ForceUnground(0.1f);
                 characterMotor.velocity = direction * speed;
             }
         }

@@ -101,7 +101,7 @@ namespace SaitamaMod
 
         private void Update()
         {
-            if (!(bool)body || LimiterSystem.LimiterBuff == null)
+            if (!body || LimiterSystem.LimiterBuff == null)
             {
                 return;
             }
@@ -217,7 +217,7 @@ namespace SaitamaMod
             }
 
             // Прыжки -> очки
-            if ((bool)body.characterMotor)
+            if (body.characterMotor)
             {
                 int jumps = body.characterMotor.jumpCount;
                 // Only growth counts; a drop in jumpCount (for example on landing) just resets the
@@ -236,8 +236,8 @@ namespace SaitamaMod
             lastPos = transform.position;
             delta.y = 0f;
 
-            bool groundedRun = (bool)body.characterMotor && body.characterMotor.isGrounded
-                && (bool)body.inputBank && body.inputBank.moveVector != Vector3.zero;
+            bool groundedRun = body.characterMotor && body.characterMotor.isGrounded
+                && body.inputBank && body.inputBank.moveVector != Vector3.zero;
             if (!groundedRun)
             {
                 return; // в воздухе и без ввода очков не копим

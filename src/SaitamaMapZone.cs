@@ -34,11 +34,11 @@ namespace SaitamaMod
             {
                 // Only out-of-bounds zones on bodies carrying the guard are affected; everything
                 // else goes through to the game unchanged.
-                if (SaitamaMapZone.Enabled.Value && (bool)self && (bool)other
+                if (SaitamaMapZone.Enabled.Value && self && other
                     && self.zoneType == MapZone.ZoneType.OutOfBounds)
                 {
                     CharacterBody b = other.GetComponent<CharacterBody>();
-                    if ((bool)b && b.GetComponent<SaitamaMapZoneGuard>() is SaitamaMapZoneGuard guard)
+                    if (b && b.GetComponent<SaitamaMapZoneGuard>() is SaitamaMapZoneGuard guard)
                     {
                         guard.NoteExit();
                         // Skipping orig suppresses the game's own out-of-bounds teleport for this
@@ -94,7 +94,7 @@ namespace SaitamaMod
             {
                 return;
             }
-            if (!(bool)body.healthComponent || !body.healthComponent.alive)
+            if (!body.healthComponent || !body.healthComponent.alive)
             {
                 return;
             }
@@ -105,7 +105,7 @@ namespace SaitamaMod
             {
                 // A safe point is taken at most every 0.5 s and only while grounded, so it is
                 // never a mid-air position.
-                if (timer >= 0.5f && (bool)motor && motor.isGrounded)
+                if (timer >= 0.5f && motor && motor.isGrounded)
                 {
                     timer = 0f;
                     safePos = transform.position;
@@ -157,12 +157,12 @@ namespace SaitamaMod
                     }
                     tp.Invoke(null, args);
                 }
-                else if ((bool)body.characterMotor)
+                else if (body.characterMotor)
                 {
                     body.characterMotor.Motor.SetPosition(safePos);
                 }
 
-                if ((bool)body.characterMotor)
+                if (body.characterMotor)
                 {
                     // Clears the fall speed so the body does not keep dropping at the safe point.
                     body.characterMotor.velocity = Vector3.zero;

@@ -164,13 +164,13 @@ namespace SaitamaMod
             }
 
             CharacterDirection direction = bodyPrefab.GetComponent<CharacterDirection>();
-            if ((bool)direction)
+            if (direction)
             {
                 direction.modelAnimator = animator;
             }
 
             CharacterModel characterModel = model.GetComponent<CharacterModel>();
-            if ((bool)characterModel)
+            if (characterModel)
             {
                 characterModel.body = body;
             }

@@ -404,7 +404,7 @@ namespace SaitamaMod
             // a body with many hurtboxes is damaged once per cast.
             for (int i = 0; i < 6; i++)
             {
-                var teamIndex = (TeamIndex)(sbyte)i;
+                var teamIndex = (TeamIndex)i;
                 if (!enemies.HasTeam(teamIndex)) continue;
                 foreach (TeamComponent tm in TeamComponent.GetTeamMembers(teamIndex))
                 {
