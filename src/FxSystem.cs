@@ -537,8 +537,7 @@ namespace SaitamaMod
                 line.loop = true;
                 line.positionCount = segments;
                 for (int i = 0; i < segments; i++) line.SetPosition(i, verts[i + 1]);
-                float bandWidth = Mathf.Max(0.08f, radius * 0.02f);
-                line.widthMultiplier = bandWidth;
+                line.widthMultiplier = Mathf.Max(0.08f, radius * 0.02f);
                 line.sharedMaterial = mat;
 
                 var indicator = obj.AddComponent<ConeIndicator>();

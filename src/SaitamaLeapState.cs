@@ -244,8 +244,7 @@ namespace SaitamaMod
             if (phase == Phase.Crouch || kicksLeft <= 0 || sinceKick < LeapSystem.WallKickCooldown.Value
                 || airTime < 0.1f)
                 return false;
-            bool kicked = TryWallKick();
-            return kicked;
+            return TryWallKick();
         }
 
         private bool TryWallKick()

@@ -76,8 +76,7 @@ namespace SaitamaMod
                 }
                 FixShaders(model);
                 SetupBody(bodyPrefab, model);
-                GameObject display = MakeDisplay(model);
-                return display;
+                return MakeDisplay(model);
             }
             catch (Exception e)
             {

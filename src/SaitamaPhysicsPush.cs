@@ -163,8 +163,7 @@ namespace SaitamaMod
                             Component ic = interactable as Component;
                             if (ic && !IsProtected(ic.gameObject) && launchedInteractables.Add(ic.gameObject))
                             {
-                                Vector3 ip = ic.transform.position;
-                                Vector3 itoObject = ip - apex;
+                                Vector3 itoObject = ic.transform.position - apex;
                                 float idist = itoObject.magnitude;
                                 // This uses the object's pivot, not its collider. Objects within
                                 // 0.1 m of the apex are skipped so the division stays away from
