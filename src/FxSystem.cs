@@ -287,11 +287,11 @@ namespace SaitamaMod
                 }
             }
 
-            string opendAlias = "saitama_" + aliasKey;
-            int error = Mci("open \"" + opened + "\" type waveaudio alias " + opendAlias);
+            string openedAlias = "saitama_" + aliasKey;
+            int error = Mci("open \"" + opened + "\" type waveaudio alias " + openedAlias);
             if (error == 0)
             {
-                alias = opendAlias;
+                alias = openedAlias;
             }
             else
             {
@@ -759,13 +759,13 @@ namespace SaitamaMod
                 DontDestroyOnLoad(go);
                 instance = go.AddComponent<HitStop>();
             }
-            instance.Start(seconds);
+            instance.Apply(seconds);
         }
 
         float applied = -1f;   // -1 пока остановка не идёт
         float previous = 1f;
 
-        void Start(float seconds)
+        void Apply(float seconds)
         {
             float floor = Mathf.Clamp(FxSystem.HitStopTimeScale.Value, 0f, 1f);
             // The previous scale is saved only when no stop is active, so a second stop during a

@@ -244,13 +244,13 @@ namespace SaitamaMod
             if (Mathf.Abs(pitch) < 0.3f) return;
 
             Quaternion rot = transform.rotation;
-            Vector3 pivot = transform.position;
-            Vector3 animPivot = pivot + Vector3.up * (ModelHeightForPivot * 0.5f);
+            Vector3 root = transform.position;
+            Vector3 animPivot = root + Vector3.up * (ModelHeightForPivot * 0.5f);
             Quaternion pitched = Quaternion.AngleAxis(pitch, rot * Vector3.right) * rot;
             transform.rotation = pitched;
             // Rotates about a point half the model height above the root, keeping the body centred
             // instead of swinging around the feet.
-            transform.position = animPivot + pitched * (Quaternion.Inverse(rot) * (pivot - animPivot));
+            transform.position = animPivot + pitched * (Quaternion.Inverse(rot) * (root - animPivot));
         }
 
         private float ModelHeightForPivot =>

@@ -199,11 +199,11 @@ namespace SaitamaMod
 
             HeadFlash hf = go.AddComponent<HeadFlash>();
             hf.start = Time.unscaledTime;
-            hf.size = HeadFlashSize_();
+            hf.size = GetHeadFlashSize();
             hf.Build();
         }
 
-        private static float HeadFlashSize_() { return SaitamaFlair.HeadFlashSize != null ? SaitamaFlair.HeadFlashSize.Value : 0.8f; }
+        private static float GetHeadFlashSize() { return SaitamaFlair.HeadFlashSize != null ? SaitamaFlair.HeadFlashSize.Value : 0.8f; }
 
         private void Build()
         {

@@ -325,8 +325,8 @@ namespace SaitamaMod
         {
             // Jogging points are granted only on the server; clients skip this.
             if (!NetworkServer.active || points <= 0 || !characterBody) return;
-            SaitamaLimiterController duel = characterBody.GetComponent<SaitamaLimiterController>();
-            if (duel) duel.AddJoggingPoints(points);
+            SaitamaLimiterController ctrl = characterBody.GetComponent<SaitamaLimiterController>();
+            if (ctrl) ctrl.AddJoggingPoints(points);
         }
 
         // Таран: урон вокруг тела по ходу рывка.

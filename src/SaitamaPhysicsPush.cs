@@ -186,13 +186,13 @@ namespace SaitamaMod
                     }
 
                     // Персонажей, предметы, снаряды, сетевые и интерактивные объекты не трогаем
-                    bool hasInteractive = hitRb.GetComponentInParent<CharacterBody>()
+                    bool excluded = hitRb.GetComponentInParent<CharacterBody>()
                         || hitRb.GetComponentInParent<GenericPickupController>()
                         || hitRb.GetComponentInParent<PickupDropletController>()
                         || hitRb.GetComponentInParent<ProjectileController>()
                         || hitRb.GetComponentInParent<NetworkIdentity>()
                         || hitRb.GetComponentInParent<IInteractable>() != null;
-                    if (hasInteractive)
+                    if (excluded)
                     {
                         continue;
                     }

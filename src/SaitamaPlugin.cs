@@ -73,12 +73,12 @@ namespace SaitamaMod
             }
 
             // Модель персонажа
-            GameObject bandaged = SaitamaModelSystem.Apply(SaitamaBodyPrefab, Config, pluginRootPath);
+            GameObject modelDisplay = SaitamaModelSystem.Apply(SaitamaBodyPrefab, Config, pluginRootPath);
             // Apply may return a replacement display prefab. When it returns null, the Commando
             // display clone stays.
-            if (bandaged)
+            if (modelDisplay)
             {
-                SaitamaDisplayPrefab = bandaged;
+                SaitamaDisplayPrefab = modelDisplay;
             }
 
             ExerciseSystem.Init(SaitamaBodyPrefab, Config, pluginRootPath);

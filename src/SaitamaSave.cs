@@ -135,16 +135,16 @@ namespace SaitamaMod
                 var masters = PlayerMasters();
                 for (int i = 0; i < masters.Count; i++)
                 {
-                    var data2 = masters[i].GetComponent<SaitamaLimiterData>();
+                    var limiterData = masters[i].GetComponent<SaitamaLimiterData>();
                     // Skipped masters still take up an index, so Index matches the PlayerMasters
                     // order used when loading.
-                    if (!data2) continue;
+                    if (!limiterData) continue;
                     data.Players.Add(new SaitamaPlayerSave
                     {
                         UserId = UserIdOf(masters[i]),
                         Index = i,
-                        Limiter = data2.limiter,
-                        JoggingPoints = data2.joggingPoints,
+                        Limiter = limiterData.limiter,
+                        JoggingPoints = limiterData.joggingPoints,
                     });
                 }
                 // Nothing is written when no player has data.

@@ -398,21 +398,21 @@ namespace SaitamaMod
             SpawnCard found = null;
             // A full address is reduced to its file name; a "csc" prefix is added if absent, so
             // "Imp" becomes "cscImp".
-            string short_ = name.Contains("/") ? System.IO.Path.GetFileNameWithoutExtension(name) : name;
-            if (!short_.StartsWith("csc", System.StringComparison.OrdinalIgnoreCase)) short_ = "csc" + short_;
+            string cardName = name.Contains("/") ? System.IO.Path.GetFileNameWithoutExtension(name) : name;
+            if (!cardName.StartsWith("csc", System.StringComparison.OrdinalIgnoreCase)) cardName = "csc" + cardName;
 
             // 1) уже в памяти — без I/O (мгновенно)
             try
             {
                 foreach (var loaded in Resources.FindObjectsOfTypeAll<CharacterSpawnCard>())
-                    if (loaded && loaded.name == short_) { found = loaded; break; }
+                    if (loaded && loaded.name == cardName) { found = loaded; break; }
             }
             catch (System.Exception) { }
 
             // 2) адреса из каталога Addressables
             if (!found)
             {
-                foreach (var address in FindCardAddresses(short_ + ".asset"))
+                foreach (var address in FindCardAddresses(cardName + ".asset"))
                 {
                     // WaitForCompletion blocks the main thread; it is reached only when the card
                     // is not already in memory and not cached.
@@ -431,11 +431,11 @@ namespace SaitamaMod
                 {
                     // Folder guess: "cscBeetleGuard" gives bare "BeetleGuard", and the override
                     // maps it to folder "Beetle".
-                    string bare = short_.StartsWith("csc") ? short_.Substring(3) : short_;
+                    string bare = cardName.StartsWith("csc") ? cardName.Substring(3) : cardName;
                     string folder = folderOverrides.TryGetValue(bare, out var over) ? over : bare;
-                    paths.Add("RoR2/Base/" + folder + "/" + short_ + ".asset");
-                    paths.Add("RoR2/DLC1/" + folder + "/" + short_ + ".asset");
-                    paths.Add("RoR2/DLC2/" + folder + "/" + short_ + ".asset");
+                    paths.Add("RoR2/Base/" + folder + "/" + cardName + ".asset");
+                    paths.Add("RoR2/DLC1/" + folder + "/" + cardName + ".asset");
+                    paths.Add("RoR2/DLC2/" + folder + "/" + cardName + ".asset");
                 }
                 foreach (var path in paths)
                 {
