@@ -147,9 +147,9 @@ namespace SaitamaMod
         // Облачко с неровным краем.
         private static Texture2D MakePuffTexture()
         {
-            Texture2D tex = new Texture2D(128, 128, TextureFormat.RGBA32, false);
-            tex.wrapMode = TextureWrapMode.Clamp;
             const int size = 128;
+            Texture2D tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
+            tex.wrapMode = TextureWrapMode.Clamp;
             Color32[] pixels = new Color32[size * size];
             for (int y = 0; y < size; y++)
                 for (int x = 0; x < size; x++)
@@ -246,9 +246,9 @@ namespace SaitamaMod
         // Неровный комок для обломков.
         private static Texture2D MakeChunkTexture()
         {
-            Texture2D tex = new Texture2D(32, 32, TextureFormat.RGBA32, false);
-            tex.wrapMode = TextureWrapMode.Clamp;
             const int size = 32;
+            Texture2D tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
+            tex.wrapMode = TextureWrapMode.Clamp;
             Color32[] pixels = new Color32[size * size];
             float[] bite = { 0.95f, 0.6f, 0.85f, 0.5f, 0.9f };
             for (int y = 0; y < size; y++)
@@ -282,9 +282,9 @@ namespace SaitamaMod
 
         private Vector3 EdgePoint(float forward, float side)
         {
-            // The 2.5 offset makes the lines start apart at the origin, 2.5·tan to each side, and
-            // widen with distance.
-            float t = (forward + 2.5f) * tan * side;
+            // The ApexBack offset makes the lines start apart at the origin, ApexBack·tan to each
+            // side, and widen with distance like the hit cone.
+            float t = (forward + PunchUtil.ApexBack) * tan * side;
             Vector3 p = start + heading * forward + right * t;
             return GroundPoint(p + Vector3.up * 3f);   // по рельефу: подъём холмом не искажает линию
         }
@@ -340,7 +340,7 @@ namespace SaitamaMod
             for (float along = 2f; along <= range; along += 3f)
                 for (int side = -1; side <= 1; side += 2)
                 {
-                    float t = (along + 2.5f) * tan * side;
+                    float t = (along + PunchUtil.ApexBack) * tan * side;
                     Vector3 p = GroundPoint(start + heading * along + right * t + Vector3.up * 3f);
                     EffectManager.SpawnEffect(prefab, new EffectData
                     {

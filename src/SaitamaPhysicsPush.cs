@@ -131,7 +131,7 @@ namespace SaitamaMod
                 // Normalizing makes the Dot products below equal to a cosine. A zero direction
                 // stays zero, gives a Dot of 0, and so never passes the positive cos threshold.
                 direction.Normalize();
-                Vector3 apex = origin - direction * 2.5f;
+                Vector3 apex = origin - direction * PunchUtil.ApexBack;
                 // The half angle is clamped to 1..89 degrees. For example, fullAngle 90 gives a
                 // half angle of 45, so cos ≈ 0.707.
                 float cos = Mathf.Cos(Mathf.Clamp(fullAngle * 0.5f, 1f, 89f) * Mathf.Deg2Rad);

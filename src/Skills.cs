@@ -447,7 +447,7 @@ namespace SaitamaMod
                 // even outside the cone, unless it is clearly behind (dot below -0.2, roughly more
                 // than 101° off the aim). This keeps enemies pressed against the character from
                 // slipping between the apex and the cone walls.
-                bool inNear = toOrigin.magnitude <= 4f && Vector3.Dot(aim.direction, toOrigin.normalized) > -0.2f;
+                bool inNear = toOrigin.magnitude <= NearRadius && Vector3.Dot(aim.direction, toOrigin.normalized) > -0.2f;
                 if (!inCone && !inNear) continue;
 
                 var d = new DamageInfo
