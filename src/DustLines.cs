@@ -275,8 +275,8 @@ namespace SaitamaMod
             if (Physics.Raycast(position + Vector3.up * 2f, Vector3.down, out RaycastHit hit, 20f,
                     LayerIndex.world.mask))
                 return hit.point;
-            // With no ground within 20 m below, the point is placed 1.2 m under the given
-            // position.
+            // With no ground within 18 m below (the ray starts 2 m up and runs 20 m), the point
+            // is placed 1.2 m under the given position.
             return position + Vector3.down * 1.2f;
         }
 

@@ -677,8 +677,8 @@ namespace SaitamaMod
                 return;
             }
             bool grounded = body.characterMotor ? body.characterMotor.isGrounded : true;
-            // Jump detection runs at most once every 0.15 s; the else branch still tracks the
-            // counter so jumps are not sent twice later.
+            // Jump detection pauses for 0.15 s after a jump voice; meanwhile the else branch still
+            // sends and records the counter so those jumps are not detected again later.
             if (body.characterMotor && Time.time - lastJumpVoice > 0.15f)
             {
                 bool jumped;

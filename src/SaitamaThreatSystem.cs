@@ -365,8 +365,8 @@ namespace SaitamaMod
                     {
                         float dx = (x + 0.5f) / 128f * 2f - 1f - cx;
                         float dy = (y + 0.5f) / 128f * 2f - 1f;
-                        // 0.012 is the squared radius, so each dot is about 0.11 wide in the -1..1
-                        // space.
+                        // 0.012 is the squared radius, so each dot has a radius of about 0.11 in the
+                        // -1..1 space.
                         if (dx * dx + dy * dy < 0.012f) tex.SetPixel(x, y, new Color(0.08f, 0.06f, 0.06f, 1f));
                     }
             }
